@@ -506,7 +506,6 @@ public sealed class AgentWindow : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Выберите рабочую папку для файлов из CorelDRAW",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true
         };
 
@@ -1290,7 +1289,7 @@ public sealed class AgentWindow : Form
         {
             try
             {
-                return await File.ReadAllBytesAsync(path);
+                return await Task.Run(() => File.ReadAllBytes(path));
             }
             catch (IOException ex)
             {
@@ -1598,8 +1597,8 @@ public sealed class AgentWindow : Form
         }
 
         var name = Path.GetFileNameWithoutExtension(slicerPath);
-        var started = Environment.TickCount64;
-        while (Environment.TickCount64 - started < timeoutMs)
+        var started = Environment.TickCount;
+        while (Environment.TickCount - started < timeoutMs)
         {
             try
             {

@@ -57,8 +57,8 @@ public sealed class ApiClient : IDisposable {
     // FileMode.Create truncates an existing file. On any failure, including cancellation, the
     // partial file is removed and the original exception is rethrown.
     try {
-      await using (var stream = new System.IO.FileStream(destPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
-        await response.Content.CopyToAsync(stream, cancellationToken).ConfigureAwait(false);
+      using (var stream = new System.IO.FileStream(destPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
+        await (await response.Content.ReadAsStreamAsync().ConfigureAwait(false)).CopyToAsync(stream, 81920, cancellationToken).ConfigureAwait(false);
     } catch {
       try { 
         if (System.IO.File.Exists(destPath)) System.IO.File.Delete(destPath); 
@@ -100,7 +100,7 @@ public sealed class ApiClient : IDisposable {
     if (json is not null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
     using var response = await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
     // The body is read before the status check so the error message can carry the server's text.
-    var text = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+    var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
     if (!response.IsSuccessStatusCode) throw new Exception($"Сервер вернул {(int)response.StatusCode}: {text}");
     return text;
   }
@@ -133,7 +133,7 @@ public sealed class ApiClient : IDisposable {
       request.Headers.TryAddWithoutValidation("x-agent-device-name", DeviceId.NameHeaderValue);
       request.Headers.TryAddWithoutValidation("Accept", "application/json");
       using var response = await _http.SendAsync(request, timeout.Token).ConfigureAwait(false);
-      var text = await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false);
+      var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
       if (response.IsSuccessStatusCode) return (AgentTokenState.Ok, text, null);
       var code = (int)response.StatusCode;
       if (code == 401 || code == 403) return (AgentTokenState.Rejected, null, "сервер отклонил токен (" + code + ")");

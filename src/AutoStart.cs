@@ -14,11 +14,11 @@ internal static class AutoStart {
   private const string LegacyValueName = "FenlaTorAgent";
 
   /// <summary>
-  /// Environment.ProcessPath can be null or empty, so Application.ExecutablePath is the fallback.
+  /// The entry assembly's location can be null or empty, so Application.ExecutablePath is the fallback.
   /// </summary>
   public static string ExecutablePath {
     get {
-      var path = Environment.ProcessPath;
+      var path = System.Reflection.Assembly.GetEntryAssembly()?.Location;
       return !string.IsNullOrWhiteSpace(path) ? path : Application.ExecutablePath;
     }
   }

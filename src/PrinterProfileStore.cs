@@ -289,6 +289,6 @@ public static class PrinterProfileStore
     {
         using var sha = SHA256.Create();
         // Gives 64 lowercase hex characters, matching the form stored in state.
-        return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+        return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
     }
 }

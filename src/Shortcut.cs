@@ -26,7 +26,7 @@ internal static class Shortcut
         try
         {
             var target = ResolveTarget();
-            // Environment.ProcessPath can be null, so an unresolvable target ends here with false.
+            // The entry assembly's location can be empty, so an unresolvable target ends here with false.
             if (string.IsNullOrWhiteSpace(target))
                 return false;
 
@@ -66,7 +66,7 @@ internal static class Shortcut
         if (File.Exists(Updater.LocalInstallPath))
             return Updater.LocalInstallPath;
 
-        var here = Environment.ProcessPath;
+        var here = System.Reflection.Assembly.GetEntryAssembly()?.Location;
         return here;
     }
 
