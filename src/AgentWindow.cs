@@ -627,7 +627,6 @@ public sealed class AgentWindow : Form
         }
 
         var settings = _settings.Clone();
-        settings.ServerBaseUrl = "https://letters.example";
         settings.AgentToken = token;
         settings.HotFolderPath = folder;
         settings.SlicerPath = slicer;

@@ -151,7 +151,7 @@ public sealed class SettingsForm : Form
             AutoSize = true,
             Margin = new Padding(8, 0, 0, 8),
         };
-        linkGetSlicer.LinkClicked += (_, _) => OpenUrl("https://3d.prinorex.ru/agent/slicer/latest");
+        linkGetSlicer.LinkClicked += (_, _) => OpenUrl(_serverUrl + "/agent/slicer/latest");
         layout.Controls.Add(linkGetSlicer, 2, 4);
 
         // ── Профиль принтера
