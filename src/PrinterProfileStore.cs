@@ -165,7 +165,8 @@ public static class PrinterProfileStore
         // The API key is set only when absent, so a key already stored is preserved.
         if (!obj.ContainsKey("printhost_apikey")) obj["printhost_apikey"] = string.Empty;
 
-        var opts = new JsonSerializerOptions { WriteIndented = true };
+        // The array holds a .NET string, which needs a resolver to be written.
+        var opts = new JsonSerializerOptions { WriteIndented = true, TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver() };
         File.WriteAllText(file, obj.ToJsonString(opts));
         log?.Report("физический принтер: " + name + " (" + host + ")");
     }
