@@ -181,6 +181,19 @@ public class JobTests
             agent.Send(Msg + "'type':'onboarding-scan'}");
             Ui.Until(() => agent.Posted.Any(m => m.Contains("\"step\":\"scan\"")), "scan result", 60);
             Assert.Contains(agent.Posted, m => m.Contains("\"ok\":true,\"printers\":[{\"name\":\"PW1200 HQ\",\"ip\":\"" + printer + "\""));
+            var found = "";
+            Ui.When<Form>(picker =>
+            {
+                var list = Ui.Find<ListBox>(picker, "devices");
+                found = (string)list.Items[0];
+                list.SelectedIndex = 0;
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(list, new object[] { EventArgs.Empty });
+                Ui.Find<Button>(picker, "OK").PerformClick();
+            }, f => f.Controls.Find("devices", false).FirstOrDefault() is ListBox { Items.Count: > 0 });
+            agent.Send(Msg + "'type':'onboarding-find-printer'}");
+            Assert.StartsWith("Принтер: PW1200 HQ — " + printer, found);
+            Assert.Contains(agent.Posted, m => m.Contains("\"step\":\"find-printer\",\"ok\":true,\"printerHost\":\"" + printer + "\""));
         });
     }
 

@@ -117,6 +117,7 @@ public class RuleTests
         Ui.Run(() =>
         {
             agent.Start(agent.Settings(slicer: false));
+            Assert.EndsWith("&slicer=default&profiles=off", agent.Source);
             agent.Window.HandleFile(agent.Svg("a.svg"));
             Ui.Until(() => agent.Posted.Any(m => m.Contains("\"name\":\"a.svg\"")), "file");
             SettingsForm? settings = null;
@@ -164,5 +165,91 @@ public class RuleTests
             Assert.Equal(new[] { "rejected:True", "marked:TrueTrue" }, seen);
             Assert.Equal(before, File.ReadAllText(AppSettings.SettingsPath));
         });
+    }
+
+    [Fact]
+    public void Server_address_is_normalized_and_must_be_http_or_https()
+    {
+        Assert.True(AppSettings.TryValidateServerUrl(" letters.example/ ", out var normalized, out _));
+        Assert.Equal("https://letters.example", normalized);
+        Assert.False(AppSettings.TryValidateServerUrl("ftp://letters.example", out _, out var error));
+        Assert.NotNull(error);
+        Assert.Equal(AppSettings.DefaultServerUrl, AppSettings.NormalizeServerUrl("  "));
+    }
+
+    [Fact]
+    public void Slicer_kind_comes_from_the_exe_name_then_its_folder()
+    {
+        Assert.Equal("default", AppSettings.SlicerKind(" "));
+        Assert.Equal("bambu", AppSettings.SlicerKind("/opt/bambu-studio"));
+        Assert.Equal("prusa", AppSettings.SlicerKind("/opt/Prusa3D/slicer"));
+        Assert.Equal("orca", AppSettings.SlicerKind("\"/opt/tools/slicer\""));
+    }
+
+    [Fact]
+    public void Printer_address_must_be_an_ip_or_a_host_name()
+    {
+        Assert.All(new[] { "192.0.2.10", "fe80::1", "printer.local" }, h => Assert.True(PrinterDiscovery.IsValidHost(h)));
+        Assert.All(new[] { "", "not a host", "http://192.0.2.10" }, h => Assert.False(PrinterDiscovery.IsValidHost(h)));
+    }
+
+    [Fact]
+    public async Task Downloads_carry_the_agent_key_only_to_the_own_server_and_leave_no_file_when_they_fail()
+    {
+        using var agent = new Agent();
+        File.WriteAllText(Path.Combine(agent.Files, "a.3mf"), "3mf");
+        File.WriteAllText(Path.Combine(agent.Files, "empty.3mf"), "");
+        using var api = new ApiClient(agent.Server.Url, "demo");
+        var dest = Path.Combine(agent.Root, "out", "a.3mf");
+        await api.DownloadAsync("/files/a.3mf", dest);
+        await api.DownloadAsync(agent.Server.Url.Replace("127.0.0.1", "localhost") + "/files/a.3mf", dest);
+        Ui.Until(() => agent.Server.Lines.Count(l => l.StartsWith("GET /files/a.3mf")) == 2, "both downloads");
+        Assert.Equal(new[] { "key=demo", "key=None" },
+            agent.Server.Lines.Where(l => l.StartsWith("GET /files/a.3mf")).Select(l => l.Split(' ')[2]));
+        foreach (var name in new[] { "empty.3mf", "missing.3mf" })
+        {
+            var failed = Path.Combine(agent.Root, "out", name);
+            await Assert.ThrowsAnyAsync<Exception>(() => api.DownloadAsync("/files/" + name, failed));
+            Assert.False(File.Exists(failed));
+        }
+    }
+
+    [Fact]
+    public void Processed_files_with_the_same_name_get_a_numbered_name()
+    {
+        using var agent = new Agent();
+        using var folder = new HotFolder(agent.HotFolder);
+        Assert.Equal(Path.Combine(agent.HotFolder, "processed", "a.svg"), folder.MoveToProcessed(agent.Svg("a.svg")));
+        Assert.Equal(Path.Combine(agent.HotFolder, "processed", "a_1.svg"), folder.MoveToProcessed(agent.Svg("a.svg")));
+    }
+
+    [Fact]
+    public async Task Printer_profile_is_kept_while_its_config_is_the_same_in_any_key_order_and_comes_from_the_cache_offline()
+    {
+        using var agent = new Agent();
+        var machine = Path.Combine(agent.Root, "config", "OrcaSlicer", "user", "default", "machine", "PW1200 HQ.json");
+        Directory.CreateDirectory(Path.Combine(agent.Root, "config", "OrcaSlicer"));
+        var settings = agent.Settings();
+        using var online = new ApiClient(agent.Server.Url, "demo");
+        using var offline = new ApiClient("http://127.0.0.1:9", "demo");
+        Assert.True(await PrinterProfileStore.EnsureAsync(settings, online, null));
+        Assert.False(await PrinterProfileStore.EnsureAsync(settings, online, null));
+
+        var cache = Path.Combine(AppSettings.AppDataDir, "profile-cache.json");
+        var payload = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(cache))!.AsObject();
+        var config = payload["config"]!.AsObject();
+        var pairs = config.ToList();
+        config.Clear();
+        foreach (var pair in Enumerable.Reverse(pairs)) config.Add(pair.Key, pair.Value);
+        File.WriteAllText(cache, payload.ToJsonString());
+        Assert.False(await PrinterProfileStore.EnsureAsync(settings, offline, null));
+
+        File.Delete(machine);
+        Assert.True(await PrinterProfileStore.EnsureAsync(settings, offline, null));
+        Assert.True(File.Exists(machine));
+        config["printable_height"] = "500";
+        File.WriteAllText(cache, payload.ToJsonString());
+        Assert.True(await PrinterProfileStore.EnsureAsync(settings, offline, null));
+        Assert.Contains("\"printable_height\": \"500\"", File.ReadAllText(machine));
     }
 }
