@@ -220,7 +220,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly Label _address = new() { Name = "address", Dock = DockStyle.Top, Height = 24 };
+        private readonly Label _address = new() { Name = "address", Dock = DockStyle.Top, Height = 24, UseMnemonic = false };
         private readonly ListBox _messages = new() { Name = "messages", Dock = DockStyle.Fill, IntegralHeight = false };
         private readonly TextBox _input = new() { Name = "input", Dock = DockStyle.Fill };
         private readonly Button _send = new() { Name = "send", Text = "Send", Dock = DockStyle.Right, Width = 80 };
