@@ -107,6 +107,7 @@ internal sealed class Server : IDisposable
 /// </summary>
 internal sealed class Agent : IDisposable
 {
+    public static readonly string Bin = Path.GetDirectoryName(typeof(Agent).Assembly.Location)!;
     public static readonly string Repo = FindRepo();
     public readonly string Root = Path.Combine(Path.GetTempPath(), "letteragent-" + Guid.NewGuid().ToString("N"));
     public readonly Server Server;
@@ -118,7 +119,6 @@ internal sealed class Agent : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Server = new Server(Files);
         File.Copy(Path.Combine(Repo, "stubs", "orca-slicer"), Slicer);
-        Process.Start("chmod", $"+x \"{Slicer}\"")!.WaitForExit();
     }
 
     public string Files => Path.Combine(Root, "files");
@@ -174,7 +174,7 @@ internal sealed class Agent : IDisposable
 
     private static string FindRepo()
     {
-        var dir = AppDomain.CurrentDomain.BaseDirectory;
+        var dir = Bin;
         while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'))!;
         return dir;
     }

@@ -15,9 +15,9 @@ public class JobTests
         var settings = agent.Settings();
         settings.ServerBaseUrl = "http://127.0.0.1:9";
         settings.Save();
-        using var exe = Exe.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LetterAgent.exe"), "--server " + agent.Server.Url);
+        using var exe = Exe.Start(Path.Combine(Agent.Bin, "LetterAgent.exe"), "--server " + agent.Server.Url);
         Ui.Until(() => agent.Server.Saw(@"^GET /agent/ui\?models=m1%2Cm2\S* key=demo"), "catalog page");
-        Assert.True(agent.Server.Saw("^GET /api/agent/me key=demo"));
+        Ui.Until(() => agent.Server.Saw("^GET /api/agent/me key=demo"), "token check");
     }
 
     [Fact]
@@ -28,8 +28,8 @@ public class JobTests
         {
             agent.Start(agent.Settings());
             Assert.EndsWith("/agent/ui?models=m1%2Cm2&owner=Ivan&slicer=orca", agent.Source);
-            Assert.True(agent.Server.Saw("^GET /api/agent/me key=demo"));
-            Assert.True(agent.Server.Saw(@"^GET /agent/ui\?\S+ key=demo device=\w{32} name=\S+"));
+            Ui.Until(() => agent.Server.Saw("^GET /api/agent/me key=demo"), "token check");
+            Ui.Until(() => agent.Server.Saw(@"^GET /agent/ui\?\S+ key=demo device=\w{32} name=\S+"), "page request with the agent headers");
         });
     }
 
@@ -98,7 +98,7 @@ public class JobTests
             agent.Start(agent.Settings());
             agent.Send(Msg + "'type':'set-models','models':['a','b']}");
             Ui.Until(() => agent.Source.Contains("models=a%2Cb&"), "reload with new models");
-            Assert.True(agent.Server.Saw("^models demo a,b$"));
+            Ui.Until(() => agent.Server.Saw("^models demo a,b$"), "stored models");
             agent.Send(Msg + "'type':'model-request','label':'L-7','nozzle':'0.4','note':'n'}");
             Ui.Until(() => agent.Server.Saw("^model-request .*L-7"), "model request");
         });

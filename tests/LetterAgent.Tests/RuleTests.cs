@@ -3,7 +3,7 @@ namespace LetterAgent.Tests;
 /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
 public class RuleTests
 {
-    private static string BuiltExe => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LetterAgent.exe");
+    private static string BuiltExe => Path.Combine(Agent.Bin, "LetterAgent.exe");
 
     [Fact]
     public void Start_with_a_bad_server_argument_logs_it_and_uses_the_stored_server()
@@ -21,7 +21,7 @@ public class RuleTests
         using var agent = new Agent();
         agent.Settings().Save();
         var legacy = Directory.CreateDirectory(Path.Combine(agent.Root, "legacy")).FullName;
-        foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+        foreach (var file in Directory.GetFiles(Agent.Bin, "*.dll"))
             File.Copy(file, Path.Combine(legacy, Path.GetFileName(file)));
         File.Copy(BuiltExe, Path.Combine(legacy, "FenlaTorAgent.exe"));
         File.Copy(BuiltExe + ".config", Path.Combine(legacy, "FenlaTorAgent.exe.config"));
