@@ -3,12 +3,21 @@
 
 Prints one line per request: method, path and the agent headers it got.
 """
-import argparse, json, os, sys
+import argparse, json, os, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, unquote
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 PAGE = b"<!doctype html><meta charset=utf-8><title>letter-engine</title><p>letter-engine stand-in page</p>"
+PRINTING = threading.Lock()
+
+
+def say(*parts):
+    """Writes one whole line: the request threads share standard output."""
+    line = " ".join(map(str, parts)) + "\n"
+    with PRINTING:
+        sys.stdout.write(line)
+        sys.stdout.flush()
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -34,8 +43,8 @@ class Handler(BaseHTTPRequestHandler):
     def handle_any(self, method):
         path = urlsplit(self.path).path
         key = self.headers.get("x-agent-key")
-        print(method, self.path, "key=%s device=%s name=%s" % (
-            key, self.headers.get("x-agent-device"), self.headers.get("x-agent-device-name")), flush=True)
+        say(method, self.path, "key=%s device=%s name=%s" % (
+            key, self.headers.get("x-agent-device"), self.headers.get("x-agent-device-name")))
         state = self.server.state
         if path.startswith("/api/agent/"):
             if key not in state["models"]:
@@ -47,12 +56,12 @@ class Handler(BaseHTTPRequestHandler):
                 if not isinstance(data, dict) or not isinstance(data.get("models"), list):
                     return self.reply(400, {"error": "models array expected"})
                 state["models"][key] = data["models"]
-                print("models", key, ",".join(map(str, data["models"])), flush=True)
+                say("models", key, ",".join(map(str, data["models"])))
                 return self.reply(200, {"models": data["models"]})
             if method == "POST" and path == "/api/agent/model-requests":
                 data = self.body() or {}
                 state["requests"].append(data)
-                print("model-request", json.dumps(data, ensure_ascii=False), flush=True)
+                say("model-request", json.dumps(data, ensure_ascii=False))
                 return self.reply(200, {"ok": True})
             if method == "GET" and path == "/api/agent/printer-profile":
                 with open(os.path.join(HERE, "printer-profile.json"), "rb") as f:
