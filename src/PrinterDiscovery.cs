@@ -156,7 +156,7 @@ public static class PrinterDiscovery {
       MinimizeBox = false,
       StartPosition = FormStartPosition.CenterParent,
       ShowInTaskbar = false,
-      ClientSize = new Size(460, 340),
+      ClientSize = new Size(600, 340),
     };
     var status = new Label { Name = "status", Text = "Ищем устройства в сети…", Dock = DockStyle.Top, Height = 24, Padding = new Padding(4) };
     var list = new ListBox { Name = "devices", Dock = DockStyle.Fill, IntegralHeight = false };

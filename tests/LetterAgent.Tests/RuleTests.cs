@@ -194,6 +194,31 @@ public class RuleTests
     }
 
     [Fact]
+    public void Printer_picker_keeps_OK_and_Cancel_in_view_and_stays_open_on_a_bad_address()
+    {
+        Ui.Run(() =>
+        {
+            var seen = new List<string>();
+            string InView(Form picker)
+            {
+                var bottom = Ui.Find<FlowLayoutPanel>(picker);
+                return string.Join(",", new[] { "OK", "Отмена" }.Select(name => Ui.Find<Button>(bottom, name)).Select(b =>
+                    b.Text + ":" + (bottom.ClientRectangle.Contains(b.Bounds) && picker.ClientRectangle.Contains(bottom.Bounds))));
+            }
+            Ui.When<Form>(picker =>
+            {
+                seen.Add(InView(picker));
+                Ui.Find<TextBox>(picker, "address").Text = "not a host";
+                Ui.Find<Button>(picker, "OK").PerformClick();
+                seen.Add(InView(picker) + ",open:" + picker.Visible);
+                Ui.Find<Button>(picker, "Отмена").PerformClick();
+            }, f => f.Controls.Find("devices", false).Any());
+            Assert.Null(PrinterDiscovery.PickPrinter(null!));
+            Assert.Equal(new[] { "OK:True,Отмена:True", "OK:True,Отмена:True,open:True" }, seen);
+        });
+    }
+
+    [Fact]
     public async Task Downloads_carry_the_agent_key_only_to_the_own_server_and_leave_no_file_when_they_fail()
     {
         using var agent = new Agent();
