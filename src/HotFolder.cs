@@ -18,8 +18,8 @@ public sealed class HotFolder : IDisposable {
   private readonly FileSystemWatcher _watcher;
   private readonly System.Timers.Timer _debounceTimer;
   private readonly object _gate = new();
-  private string? _pendingFile;
-  private CancellationTokenSource? _stabilityCts;
+  private readonly List<string> _pendingFiles = new();
+  private readonly Dictionary<string, CancellationTokenSource> _stabilityCts = new(StringComparer.OrdinalIgnoreCase);
   private int _disposed;
 
   public HotFolder(string hotFolderPath) {
@@ -94,13 +94,13 @@ public sealed class HotFolder : IDisposable {
   }
 
   /// <summary>
-  /// Only the latest path is kept: if several files arrive within 1.5 s, only the last is checked.
+  /// Every path is kept: files that arrive within 1.5 s are all checked once the folder is quiet.
   /// </summary>
   private void Schedule(string fullPath) {
     lock (_gate) {
       if (Volatile.Read(ref _disposed) != 0) return;
-      _pendingFile = fullPath;
-      CancelStabilityLocked(); // сбить проверку устойчивости предыдущего файла, пока ждём тишины
+      if (!_pendingFiles.Contains(fullPath, StringComparer.OrdinalIgnoreCase)) _pendingFiles.Add(fullPath);
+      CancelStabilityLocked(fullPath); // сбить проверку устойчивости этого файла, пока ждём тишины
       try { _debounceTimer.Stop(); _debounceTimer.Start(); }
       catch (ObjectDisposedException) { }
     }
@@ -108,27 +108,26 @@ public sealed class HotFolder : IDisposable {
 
   private void OnDebounceElapsed(object? sender, System.Timers.ElapsedEventArgs e) {
     if (Volatile.Read(ref _disposed) != 0) return;
-    string? file;
+    string[] files;
     // Taken and cleared under the lock so a concurrent Schedule is not lost or handled twice.
-    lock (_gate) { file = _pendingFile; _pendingFile = null; }
-    if (file is null || !File.Exists(file)) return;
+    lock (_gate) { files = _pendingFiles.ToArray(); _pendingFiles.Clear(); }
     // Not awaited; WaitForStabilityAsync catches its own errors.
-    _ = WaitForStabilityAsync(file);
+    foreach (var file in files) if (File.Exists(file)) _ = WaitForStabilityAsync(file);
   }
 
   /// <summary>
   /// Ждёт, пока размер файла перестанет меняться (замеры каждые 100 мс, совпадение подтверждается
   /// ещё через 500 мс), и только потом вызывает FileReady. Максимум 20 замеров на файл — дальше
-  /// FileReady не вызывается и файл остаётся в папке. Новое событие в папке отменяет текущую
+  /// FileReady не вызывается и файл остаётся в папке. Новое событие этого файла отменяет его
   /// проверку (Schedule → CancelStabilityLocked).
   /// </summary>
   private async Task WaitForStabilityAsync(string filePath) {
-    // Installing this source cancels any older check, so at most one runs.
+    // Installing this source cancels any older check of the same file, so at most one runs a file.
     var cts = new CancellationTokenSource();
     lock (_gate) {
       if (Volatile.Read(ref _disposed) != 0) { cts.Dispose(); return; }
-      CancelStabilityLocked();
-      _stabilityCts = cts;
+      CancelStabilityLocked(filePath);
+      _stabilityCts[filePath] = cts;
     }
     try {
       long lastSize = -1;
@@ -163,15 +162,14 @@ public sealed class HotFolder : IDisposable {
       Log.Write("Stability check ERROR: " + ex.Message);
     } finally {
       // Clear only if a newer check has not already replaced this source.
-      lock (_gate) { if (ReferenceEquals(_stabilityCts, cts)) _stabilityCts = null; }
+      lock (_gate) { if (_stabilityCts.TryGetValue(filePath, out var current) && ReferenceEquals(current, cts)) _stabilityCts.Remove(filePath); }
       try { cts.Dispose(); } catch { }
     }
   }
 
-  private void CancelStabilityLocked() {
-    var cts = _stabilityCts;
-    _stabilityCts = null;
-    if (cts is null) return;
+  private void CancelStabilityLocked(string filePath) {
+    if (!_stabilityCts.TryGetValue(filePath, out var cts)) return;
+    _stabilityCts.Remove(filePath);
     try { cts.Cancel(); } catch (ObjectDisposedException) { }
   }
 
@@ -213,8 +211,8 @@ public sealed class HotFolder : IDisposable {
     try { _debounceTimer.Elapsed -= OnDebounceElapsed; } catch { }
     try { _watcher.Dispose(); } catch { }
     try { _debounceTimer.Dispose(); } catch { }
-    CancellationTokenSource? cts;
-    lock (_gate) { cts = _stabilityCts; _stabilityCts = null; _pendingFile = null; }
-    try { cts?.Cancel(); } catch (ObjectDisposedException) { } catch { }
+    CancellationTokenSource[] checks;
+    lock (_gate) { checks = _stabilityCts.Values.ToArray(); _stabilityCts.Clear(); _pendingFiles.Clear(); }
+    foreach (var cts in checks) { try { cts.Cancel(); } catch (ObjectDisposedException) { } catch { } }
   }
 }

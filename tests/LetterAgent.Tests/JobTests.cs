@@ -40,10 +40,17 @@ public class JobTests
         Ui.Run(() =>
         {
             agent.Start(agent.Settings());
+            // Two files saved at once: both are noticed, the second waits in the queue.
             File.WriteAllText(Path.Combine(agent.HotFolder, "A.svg"), "<svg/>");
-            Ui.Until(() => agent.Posted.Any(m => m.Contains("\"type\":\"file\",\"name\":\"A.svg\"")), "file message");
-            Assert.True(File.Exists(Path.Combine(agent.HotFolder, "processed", "A.svg")));
-            Assert.False(File.Exists(Path.Combine(agent.HotFolder, "A.svg")));
+            File.WriteAllText(Path.Combine(agent.HotFolder, "B.svg"), "<svg/>");
+            Ui.Until(() => agent.Posted.Count(m => m.Contains("\"type\":\"file\"")) == 1, "file message");
+            agent.Send(Msg + "'type':'error','message':'next'}");
+            foreach (var name in new[] { "A.svg", "B.svg" })
+            {
+                Ui.Until(() => agent.Posted.Any(m => m.Contains("\"type\":\"file\",\"name\":\"" + name + "\"")), "file message " + name);
+                Assert.True(File.Exists(Path.Combine(agent.HotFolder, "processed", name)));
+                Assert.False(File.Exists(Path.Combine(agent.HotFolder, name)));
+            }
         });
     }
 
