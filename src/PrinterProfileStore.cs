@@ -85,7 +85,7 @@ public static class PrinterProfileStore
         {
             // Printer registration failures are logged but never block saving state, so the
             // profile result stands on its own.
-            try { EnsurePhysicalPrinter(root, host, payload.OrcaFormatVersion, log); }
+            try { EnsurePhysicalPrinter(root, host, payload.Name, payload.OrcaFormatVersion, log); }
             catch (Exception ex) { log?.Report("физический принтер: " + ex.Message); }
         }
 
@@ -126,12 +126,13 @@ public static class PrinterProfileStore
         File.WriteAllText(file, obj.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
-    private static void EnsurePhysicalPrinter(string root, string host, string? orcaVersion, IProgress<string>? log)
+    private static void EnsurePhysicalPrinter(string root, string host, string presetName, string? orcaVersion, IProgress<string>? log)
     {
         string dir = Path.Combine(root, "user", "default", "physical_printer");
         Directory.CreateDirectory(dir);
         string name = ProfileName + "@" + host;   // "PW1200 HQ@169.254.91.153"
-        string file = Path.Combine(dir, name + ".json");
+        // A port or an IPv6 address brings colons, which a Windows file name can't hold.
+        string file = Path.Combine(dir, name.Replace(':', '_') + ".json");
 
         // Записи для других адресов устаревшие — удаляются; остаётся только
         // файл текущего принтера.
@@ -159,7 +160,8 @@ public static class PrinterProfileStore
         obj["version"] = orcaVersion ?? "2.4.2";
         obj["name"] = "Physical_Printer";
         obj["from"] = "User";
-        obj["preset_names"] = new JsonArray { ProfileName };
+        // The machine preset carries the payload's name (WriteMachineProfile), so it is linked by that name.
+        obj["preset_names"] = new JsonArray { presetName };
         obj["host_type"] = "octoprint";
         obj["print_host"] = host;
         // The API key is set only when absent, so a key already stored is preserved.

@@ -164,13 +164,13 @@ public class JobTests
         var stale = Path.Combine(orca, "physical_printer", "PW1200 HQ@192.0.2.99.json");
         File.WriteAllText(stale, "{}");
         var settings = agent.Settings();
-        settings.PrinterHost = "192.0.2.10";
+        settings.PrinterHost = "192.0.2.10:80";
         Ui.Run(() =>
         {
             agent.Start(settings);
-            var printer = Path.Combine(orca, "physical_printer", "PW1200 HQ@192.0.2.10.json");
+            var printer = Path.Combine(orca, "physical_printer", "PW1200 HQ@192.0.2.10_80.json");
             Ui.Until(() => File.Exists(printer), "physical printer");
-            Assert.Contains("\"print_host\": \"192.0.2.10\"", File.ReadAllText(printer));
+            Assert.Contains("\"print_host\": \"192.0.2.10:80\"", File.ReadAllText(printer));
             Assert.Contains("\"printer_model\": \"PW1200 HQ\"", File.ReadAllText(Path.Combine(orca, "machine", "PW1200 HQ.json")));
             Assert.False(File.Exists(stale));
         });
