@@ -382,12 +382,17 @@ public sealed class SettingsForm : Form
             var count = 0;
             if (!string.IsNullOrWhiteSpace(json))
             {
-                // The JSON is parsed inside the try block. A malformed body therefore lands in the
-                // catch and is shown as a rejection with the parser's message.
-                using var doc = JsonDocument.Parse(json);
-                if (doc.RootElement.TryGetProperty("models", out var models) &&
-                    models.ValueKind == JsonValueKind.Array)
-                    count = models.GetArrayLength();
+                // A malformed body counts as zero models too: the server has accepted the token.
+                try
+                {
+                    using var doc = JsonDocument.Parse(json);
+                    if (doc.RootElement.TryGetProperty("models", out var models) &&
+                        models.ValueKind == JsonValueKind.Array)
+                        count = models.GetArrayLength();
+                }
+                catch (JsonException)
+                {
+                }
             }
             _lblTokenStatus.Text = count > 0
                 ? "Токен принят. Моделей в списке: " + count
