@@ -18,7 +18,7 @@ public sealed class HotFolder : IDisposable {
   private readonly FileSystemWatcher _watcher;
   private readonly System.Timers.Timer _debounceTimer;
   private readonly object _gate = new();
-  private readonly List<string> _pendingFiles = new();
+  private readonly HashSet<string> _pendingFiles = new(StringComparer.OrdinalIgnoreCase);
   private readonly Dictionary<string, CancellationTokenSource> _stabilityCts = new(StringComparer.OrdinalIgnoreCase);
   private int _disposed;
 
@@ -99,7 +99,7 @@ public sealed class HotFolder : IDisposable {
   private void Schedule(string fullPath) {
     lock (_gate) {
       if (Volatile.Read(ref _disposed) != 0) return;
-      if (!_pendingFiles.Contains(fullPath, StringComparer.OrdinalIgnoreCase)) _pendingFiles.Add(fullPath);
+      _pendingFiles.Add(fullPath);
       CancelStabilityLocked(fullPath); // сбить проверку устойчивости этого файла, пока ждём тишины
       try { _debounceTimer.Stop(); _debounceTimer.Start(); }
       catch (ObjectDisposedException) { }
