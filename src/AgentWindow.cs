@@ -483,7 +483,7 @@ public sealed class AgentWindow : Form
         }
 
         using var api = new ApiClient(_settings.EffectiveServerUrl, token);
-        var (state, _, detail) = await api.CheckTokenAsync();
+        var (state, _, _) = await api.CheckTokenAsync();
         switch (state)
         {
             case ApiClient.AgentTokenState.Ok:
@@ -761,11 +761,10 @@ public sealed class AgentWindow : Form
     private async void EnsurePrinterProfileAsync()
     {
         var settings = _settings.Clone();
-        var api = _api;
         try
         {
             var progress = new Progress<string>(msg => Log.Write("Printer profile: " + msg));
-            if (await PrinterProfileStore.EnsureAsync(settings, api, progress))
+            if (await PrinterProfileStore.EnsureAsync(settings, _api, progress))
                 UserNotification?.Invoke("Профиль PW1200 HQ восстановлен.");
         }
         catch (Exception ex)
@@ -1601,8 +1600,7 @@ public sealed class AgentWindow : Form
         {
             try
             {
-                var now = Process.GetProcessesByName(name);
-                if (now.Any())
+                if (Process.GetProcessesByName(name).Any())
                 {
                     // Slicer is up: give it a moment to take the file.
                     await Task.Delay(900);

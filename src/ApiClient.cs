@@ -23,8 +23,7 @@ public sealed class ApiClient : IDisposable {
   public ApiClient(string baseUrl, string? token) {
     _baseUrl = AppSettings.NormalizeServerUrl(baseUrl);
     _token = AppSettings.NormalizeToken(token);
-    var handler = new HttpClientHandler();
-    _http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
+    _http = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromMinutes(10) };
   }
 
   public string BaseUrl => _baseUrl;
@@ -47,10 +46,7 @@ public sealed class ApiClient : IDisposable {
     // ResponseHeadersRead streams the body into the file instead of buffering the whole download
     // in memory.
     using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
-    if (!response.IsSuccessStatusCode) {
-      var code = (int)response.StatusCode;
-      throw new Exception($"Не удалось скачать файл ({code}).");
-    }
+    if (!response.IsSuccessStatusCode) throw new Exception($"Не удалось скачать файл ({(int)response.StatusCode}).");
     // The target folder is created only after a success status.
     var dir = System.IO.Path.GetDirectoryName(destPath);
     if (!string.IsNullOrEmpty(dir)) System.IO.Directory.CreateDirectory(dir);

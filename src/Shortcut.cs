@@ -66,8 +66,7 @@ internal static class Shortcut
         if (File.Exists(Updater.LocalInstallPath))
             return Updater.LocalInstallPath;
 
-        var here = System.Reflection.Assembly.GetEntryAssembly()?.Location;
-        return here;
+        return System.Reflection.Assembly.GetEntryAssembly()?.Location;
     }
 
     /// <summary>
