@@ -640,8 +640,7 @@ public sealed class AgentWindow : Form
         {
             try
             {
-                System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo { FileName = slicer, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = slicer, UseShellExecute = true });
                 Log.Write("Orca opened from onboarding: " + slicer);
             }
             catch (Exception ex)

@@ -206,13 +206,13 @@ public sealed class HotFolder : IDisposable {
     try { _watcher.Changed -= OnFileEvent; } catch { }
     try { _watcher.Renamed -= OnFileRenamed; } catch { }
     try { _watcher.Error -= OnWatcherError; } catch { }
-    try { _watcher.EnableRaisingEvents = false; } catch (ObjectDisposedException) { } catch { }
-    try { _debounceTimer.Stop(); } catch (ObjectDisposedException) { } catch { }
+    try { _watcher.EnableRaisingEvents = false; } catch { }
+    try { _debounceTimer.Stop(); } catch { }
     try { _debounceTimer.Elapsed -= OnDebounceElapsed; } catch { }
     try { _watcher.Dispose(); } catch { }
     try { _debounceTimer.Dispose(); } catch { }
     CancellationTokenSource[] checks;
     lock (_gate) { checks = _stabilityCts.Values.ToArray(); _stabilityCts.Clear(); _pendingFiles.Clear(); }
-    foreach (var cts in checks) { try { cts.Cancel(); } catch (ObjectDisposedException) { } catch { } }
+    foreach (var cts in checks) { try { cts.Cancel(); } catch { } }
   }
 }

@@ -531,7 +531,7 @@ public sealed class SettingsForm : Form
         // check. The form only closes after the server accepts the token, or after the user agrees
         // to save without a check. If the server rejects the token, the user keeps the dialog with
         // everything they typed. The token is not null here once validation has passed.
-        if (token is not null && !await ConfirmTokenAsync(token!))
+        if (token is not null && !await ConfirmTokenAsync(token))
             return;
 
         // The server URL is taken from the normalized value captured when the form opened. This
