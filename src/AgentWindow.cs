@@ -841,9 +841,9 @@ public sealed class AgentWindow : Form
                     if (target.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
                         target.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (Uri.TryCreate(target, UriKind.Absolute, out var nu) &&
-                            Uri.TryCreate(_settings.EffectiveServerUrl, UriKind.Absolute, out var host) &&
-                            string.Equals(nu.Host, host.Host, StringComparison.OrdinalIgnoreCase))
+                        if (Uri.TryCreate(target, UriKind.Absolute, out var targetUri) &&
+                            Uri.TryCreate(_settings.EffectiveServerUrl, UriKind.Absolute, out var serverUri) &&
+                            string.Equals(targetUri.Host, serverUri.Host, StringComparison.OrdinalIgnoreCase))
                             return; // internal agent page — allow inside the window
                     }
 
@@ -1450,7 +1450,7 @@ public sealed class AgentWindow : Form
             {
             for (var i = 0; i < paths.Count; i++)
             {
-                OpenWithAssociation(paths[i]);
+                OpenInSlicer(paths[i]);
                 // Orca single-instance: back-to-back file arguments overlap
                 // (the late project replaces/fails instead of opening).
                 // Wait for the slicer before the next.
@@ -1553,7 +1553,7 @@ public sealed class AgentWindow : Form
         }
     }
 
-    private void OpenWithAssociation(string filePath)
+    private void OpenInSlicer(string filePath)
     {
         var slicerPath = _settings.SlicerPath;
         if (string.IsNullOrWhiteSpace(slicerPath) || !File.Exists(slicerPath))

@@ -355,8 +355,8 @@ public sealed class SettingsForm : Form
     /// </summary>
     private async void OnCheckToken(object? sender, EventArgs e)
     {
-        var raw = AppSettings.NormalizeToken(_txtToken.Text);
-        if (raw is null)
+        var token = AppSettings.NormalizeToken(_txtToken.Text);
+        if (token is null)
         {
             _lblTokenStatus.Text = "Введите токен";
             _lblTokenStatus.ForeColor = Color.Firebrick;
@@ -367,7 +367,7 @@ public sealed class SettingsForm : Form
         SetBusy(true);
         try
         {
-            using var api = new ApiClient(_serverUrl, raw);
+            using var api = new ApiClient(_serverUrl, token);
             var (state, json, message) = await api.CheckTokenAsync();
             if (state != ApiClient.AgentTokenState.Ok)
             {
