@@ -38,7 +38,7 @@ public sealed class AgentWindow : Form
     /// <summary>Moves the file and returns its new path.</summary>
     public Func<string, string>? ConsumeFile { get; set; }
 
-    /// <summary>Called when a file cannot be accepted (queue overflow) — move it to skipped/.</summary>
+    /// <summary>Called when a file cannot be accepted (queue overflow) — move it to ignored/.</summary>
     public Action<string>? IgnoreFile { get; set; }
     public event Action<string>? StatusChanged;
     public event Action? SettingsRequested;
@@ -651,7 +651,7 @@ public sealed class AgentWindow : Form
         }
     }
 
-    /// <summary>Raised after the user saves onboarding; Program applies and saves the config.</summary>
+    /// <summary>Raised after the user saves onboarding; TrayApp applies and saves the config.</summary>
     public event Action<AppSettings>? OnboardingCompleted;
 
     /// <summary>Onboarding step 2: LAN printer scan.</summary>
