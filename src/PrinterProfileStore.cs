@@ -161,14 +161,14 @@ public static class PrinterProfileStore
         obj["name"] = "Physical_Printer";
         obj["from"] = "User";
         // The machine preset carries the payload's name (WriteMachineProfile), so it is linked by that name.
-        obj["preset_names"] = new JsonArray { presetName };
+        // A JsonValue, not a bare string: the array's generic Add would need a type resolver to write it.
+        obj["preset_names"] = new JsonArray(JsonValue.Create(presetName));
         obj["host_type"] = "octoprint";
         obj["print_host"] = host;
         // The API key is set only when absent, so a key already stored is preserved.
         if (!obj.ContainsKey("printhost_apikey")) obj["printhost_apikey"] = string.Empty;
 
-        // The array holds a .NET string, which needs a resolver to be written.
-        var opts = new JsonSerializerOptions { WriteIndented = true, TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver() };
+        var opts = new JsonSerializerOptions { WriteIndented = true };
         File.WriteAllText(file, obj.ToJsonString(opts));
         log?.Report("физический принтер: " + name + " (" + host + ")");
     }
