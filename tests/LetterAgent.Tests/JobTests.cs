@@ -41,8 +41,8 @@ public class JobTests
         {
             agent.Start(agent.Settings());
             // Two files saved at once: both are noticed, the second waits in the queue.
-            File.WriteAllText(Path.Combine(agent.HotFolder, "A.svg"), "<svg/>");
-            File.WriteAllText(Path.Combine(agent.HotFolder, "B.svg"), "<svg/>");
+            agent.Svg("A.svg");
+            agent.Svg("B.svg");
             Ui.Until(() => agent.Posted.Count(m => m.Contains("\"type\":\"file\"")) == 1, "file message");
             agent.Send(Msg + "'type':'error','message':'next'}");
             foreach (var name in new[] { "A.svg", "B.svg" })
